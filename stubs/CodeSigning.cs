@@ -8,7 +8,6 @@ using PlayerBuildProgramLibrary;
 
 namespace UnityEditor.OSXStandalone.CodeSigning
 {
-    [Flags]
     public enum SignFlags
     {
         None = 0,
@@ -20,7 +19,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
         public static void Setup(NPath path, NPath[] inputs, NPath[] outputs, SignFlags flags = SignFlags.None)
         {
             var arguments = new List<string> {"--force", "--sign", "-"};
-            if (!flags.HasFlag(SignFlags.NoHardenedRuntime))
+            if (flags != SignFlags.NoHardenedRuntime)
                 arguments.AddRange(new[] {"--options", "runtime"});
             arguments.Add(path.InQuotes(SlashMode.Native));
             Backend.Current.AddAction("CodeSign", outputs, inputs, "codesign", arguments.ToArray());

@@ -25,8 +25,6 @@ namespace NiceIO
 
         public static implicit operator NPath(string path) => new NPath(path);
         public override string ToString() => m_Path;
-        public override bool Equals(object other) => other is NPath path && path.m_Path == m_Path;
-        public override int GetHashCode() => m_Path.GetHashCode();
 
         public string FileName => m_Path.Substring(m_Path.LastIndexOf('/') + 1);
         public string FileNameWithoutExtension => Path.GetFileNameWithoutExtension(FileName);

@@ -56,21 +56,13 @@ namespace PlayerBuildProgramLibrary.Data
 
 namespace PlayerBuildProgramLibrary
 {
-    public class InputData
+    public record InputData(JsonNode Json)
     {
-        readonly JsonObject m_Json;
-
-        public InputData(JsonObject json)
-        {
-            m_Json = json;
-        }
-
-        public T Get<T>() where T : class, new() => m_Json[typeof(T).Name]?.Deserialize<T>(new JsonSerializerOptions {IncludeFields = true}) ?? new T();
+        public T Get<T>() where T : class, new() => Json[typeof(T).Name]?.Deserialize<T>(new JsonSerializerOptions {IncludeFields = true}) ?? new T();
     }
 
-    public class BuildContext
+    public record BuildContext(InputData InputData)
     {
-        public InputData InputData;
         public Backend Backend => Backend.Current;
     }
 
@@ -95,7 +87,7 @@ namespace PlayerBuildProgramLibrary
 
         protected PlayerBuildProgramBase(string[] args)
         {
-            m_Context = new BuildContext {InputData = new InputData(JsonNode.Parse(File.ReadAllText(args[0])).AsObject())};
+            m_Context = new BuildContext(new InputData(JsonNode.Parse(File.ReadAllText(args[0]))));
             PlayerBuildConfig = m_Context.InputData.Get<PlayerBuildConfig>();
             Il2CppConfig = m_Context.InputData.Get<Il2CppConfig>();
             EditorConfig = m_Context.InputData.Get<EditorConfig>();
@@ -136,10 +128,8 @@ namespace PlayerBuildProgramLibrary
                 files.AddRange(FilesHelper.SetupCopyOfExistingFilesInDirectory(PlayerDataDir.Combine("Managed"), managed));
             else
             {
-                var assemblies = managed.DirectoryExists() ? managed.Files(new[] {"dll"}, false) : Array.Empty<NPath>();
-                m_Context.Backend.AddAction("UnityLinker", Array.Empty<NPath>(), assemblies, $"{EditorConfig.Il2CppDir}/build/deploy/UnityLinker",
-                    assemblies.Select(a => $"--include-assembly={a.InQuotes(SlashMode.Native)}").Append($"--out={LinkerOutput.InQuotes(SlashMode.Native)}").ToArray(),
-                    targetDirectories: new[] {LinkerOutput});
+                m_Context.Backend.AddAction("UnityLinker", Array.Empty<NPath>(), new[] {managed}, $"{EditorConfig.Il2CppDir}/build/deploy/UnityLinker",
+                    new[] {$"--directory={managed.InQuotes(SlashMode.Native)}", $"--out={LinkerOutput.InQuotes(SlashMode.Native)}"}, targetDirectories: new[] {LinkerOutput});
 
                 if (!PlayerBuildConfig.GenerateIdeProject)
                 {
@@ -183,7 +173,6 @@ namespace PlayerBuildProgramLibrary
             var sources = cpp.DirectoryExists() ? cpp.Files(null, true) : Array.Empty<NPath>();
             arguments = new[]
             {
-                "--convert-to-cpp",
                 $"--platform={Il2CppPlatformName}",
                 $"--directory={LinkerOutput.InQuotes(SlashMode.Native)}",
                 $"--generatedcppdir={cpp.InQuotes(SlashMode.Native)}",
@@ -214,10 +203,7 @@ namespace PlayerBuildProgramLibrary
             if (!source.DirectoryExists())
                 return Array.Empty<NPath>();
 
-            return source.Files(null, true)
-                .Where(f => filter == null || filter(f))
-                .Select(f => CopyTool.Instance().Setup(destination.Combine(f.RelativeTo(source).ToString()), f))
-                .ToArray();
+            return SetupCopies(destination, source, source.Files(null, true).Where(f => filter == null || filter(f)));
         }
 
         public static IEnumerable<NPath> SetupCopyOfGeneratedFilesInDirectory(NPath destination, NPath source)
@@ -225,10 +211,12 @@ namespace PlayerBuildProgramLibrary
             if (Backend.Current.Actions.Any(a => a.TargetDirectories.Contains(source.ToString())))
                 return new[] {CopyTool.Instance().Setup(destination, source)};
 
-            return Backend.Current.AllOutputFiles
-                .Where(f => f.IsChildOf(source))
-                .Select(f => CopyTool.Instance().Setup(destination.Combine(f.RelativeTo(source).ToString()), f))
-                .ToArray();
+            return SetupCopies(destination, source, Backend.Current.AllOutputFiles.Where(f => f.IsChildOf(source)));
+        }
+
+        static NPath[] SetupCopies(NPath destination, NPath source, IEnumerable<NPath> files)
+        {
+            return files.Select(f => CopyTool.Instance().Setup(destination.Combine(f.RelativeTo(source).ToString()), f)).ToArray();
         }
 
         public static string MakeValidFileName(string name) => string.Concat(name.Select(c => "/\\:*?\"<>|".Contains(c) ? '_' : c));

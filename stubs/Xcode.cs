@@ -80,14 +80,6 @@ namespace UnityEditor.iOS.Xcode
             return guid;
         }
 
-        static NSDictionary Dict(string isa, params (string Key, object Value)[] fields)
-        {
-            var dict = new NSDictionary {{"isa", isa}};
-            foreach (var field in fields)
-                dict.Add(field.Key, field.Value);
-            return dict;
-        }
-
         public void SetBuildProperty(string targetGuid, string name, string value)
         {
             foreach (var config in (NSArray)Object(Object(targetGuid)["buildConfigurationList"])["buildConfigurations"])
@@ -106,25 +98,26 @@ namespace UnityEditor.iOS.Xcode
 
         public string AddFile(string path)
         {
-            var guid = AddObject(Dict("PBXFileReference", ("path", path), ("sourceTree", "SOURCE_ROOT")));
+            var guid = AddObject(new NSDictionary {{"isa", "PBXFileReference"}, {"path", path}, {"sourceTree", "SOURCE_ROOT"}});
             ((NSArray)Object(ProjectObject["mainGroup"])["children"]).Add(new NSString(guid));
             return guid;
         }
 
         public void AddFileToBuildPhase(string targetGuid, string phaseIsa, string fileGuid)
         {
-            ((NSArray)BuildPhase(targetGuid, phaseIsa)["files"]).Add(new NSString(AddObject(Dict("PBXBuildFile", ("fileRef", fileGuid)))));
+            ((NSArray)BuildPhase(targetGuid, phaseIsa)["files"]).Add(new NSString(AddObject(new NSDictionary {{"isa", "PBXBuildFile"}, {"fileRef", fileGuid}})));
         }
 
         public void AddExternalTargetDependency(string targetGuid, string projectPath, string remoteTargetGuid, string remoteName)
         {
             var projectFile = AddFile(projectPath);
-            var proxy = AddObject(Dict("PBXContainerItemProxy", ("containerPortal", projectFile), ("proxyType", "1"),
-                ("remoteGlobalIDString", remoteTargetGuid), ("remoteInfo", remoteName)));
-            var dependency = AddObject(Dict("PBXTargetDependency", ("name", remoteName), ("targetProxy", proxy)));
+            var proxy = AddObject(new NSDictionary
+            {
+                {"isa", "PBXContainerItemProxy"}, {"containerPortal", projectFile}, {"proxyType", "1"}, {"remoteGlobalIDString", remoteTargetGuid}, {"remoteInfo", remoteName}
+            });
+            var dependency = AddObject(new NSDictionary {{"isa", "PBXTargetDependency"}, {"name", remoteName}, {"targetProxy", proxy}});
             ((NSArray)Object(targetGuid)["dependencies"]).Add(new NSString(dependency));
-            var productGroup = AddObject(Dict("PBXGroup", ("children", new object[0]), ("sourceTree", "<group>")));
-            ProjectObject["projectReferences"] = new NSArray(new NSDictionary {{"ProductGroup", productGroup}, {"ProjectRef", projectFile}});
+            ProjectObject["projectReferences"] = new NSArray(new NSDictionary {{"ProjectRef", projectFile}});
         }
     }
 
