@@ -178,8 +178,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
     {
         get
         {
-            var inputData = m_Context.InputData.Get<MacPlayerBuildConfig>();
-            return new MacStandaloneFeatureChecks(inputData);
+            return new MacStandaloneFeatureChecks(m_Context.InputData.Get<MacPlayerBuildConfig>());
         }
     }
 
@@ -342,6 +341,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
 
     IEnumerable<NPath> SetupIl2CppSymbolStrippingAndSigning(NPath unstrippedInput, NPath destinationExecutable)
     {
+        // Without symbol files the unstripped binary is signed and deployed directly.
         var unsigned = unstrippedInput;
         var il2cppOutputFiles = new List<NPath>();
         // With symbol files enabled, dsymutil extracts debug info from the unstripped binary
@@ -352,8 +352,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
             var dsymFileName = unstrippedInput.FileNameWithoutExtension + ".dSYM";
             var dsymFilePath = (NPath)$"{unstrippedInput.Parent}/{dsymFileName}";
 
-            // Without symbol files the unstripped binary is signed and deployed directly.
-            unsigned = (NPath)$"{unstrippedInput}.unsigned";
+            unsigned = $"{unstrippedInput}.unsigned";
 
             Backend.Current.AddAction(
                 "IL2CPP Symbol File",
@@ -481,11 +480,11 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
             foreach (var dir in new[] {"external", "libil2cpp"})
                 xcodeProjectFiles.AddRange(($"{EditorConfig.Il2CppDir}/{dir}")
                     .ToNPath()
-                    .Files(il2CppSourceExtensions.ToArray(), true)
+                    .Files(il2CppSourceExtensions, true)
                     .Select(p => "Il2CppOutputProject/IL2CPP/" + p.RelativeTo(EditorConfig.Il2CppDir))
                     .ToNPaths());
 
-            allPaths.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{IDEUnityProjectPath}/Managed", $"{LinkerOutput}"));
+            allPaths.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{IDEUnityProjectPath}/Managed", LinkerOutput));
 
             var il2CppOutputProject = $"{IDEProjectRootDirectory}/Il2CppOutputProject";
             allPaths.AddRange(SetupCopyIl2CppContentsForIDEProject(il2CppOutputProject, "build", "external", "libil2cpp"));
@@ -502,7 +501,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
             gameAssemblyProject = MacStandalonePlayerXcodeProject.GameAssemblyPBXProjectFrom(
                 $"{PlayerSourceDir}/GameAssembly.xcodeproj/project.pbxproj",
                 MacPlayerBuildConfig.TargetOSVersion,
-                xcodeProjectFiles.AsEnumerable(),
+                xcodeProjectFiles,
                 il2CppBuildScript);
 
             NPath gameAssemblyProjectPath = $"{GameAssemblyXcodeProjectPath}/project.pbxproj";
