@@ -14,7 +14,7 @@ using UnityEditor.OSXStandalone.CodeSigning;
 using PlayerBuildProgramLibrary;
 using PlayerBuildProgramLibrary.Data;
 
-public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgramBase
+public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
 {
     MacPlayerBuildConfig MacPlayerBuildConfig { get; }
     bool IsServer => MacPlayerBuildConfig.ServerPlayer;
@@ -511,14 +511,14 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
             allPaths.Add(gameAssemblyProjectPath);
         }
 
-        var mac = m_Context.InputData.Get<MacPlayerBuildConfig>();
+        var macConfig = m_Context.InputData.Get<MacPlayerBuildConfig>();
         NPath projectPath = $"{XcodeProjectPath}/project.pbxproj";
         // The scheme file name uses the sanitised product name, matching the name passed to the
         // project and scheme generators.
         NPath schemePath = $"{XcodeProjectPath}/xcshareddata/xcschemes/{FilesHelper.MakeValidFileName(PlayerBuildConfig.ProductName)}.xcscheme";
 
         // As with Info.plist, appending keeps the existing project and scheme text unchanged.
-        if (mac.ShouldAppendBuild && projectPath.FileExists())
+        if (macConfig.ShouldAppendBuild && projectPath.FileExists())
         {
             Backend.Current.AddWriteTextAction(projectPath, projectPath.ReadAllText(), "Update Xcode Project");
         }
@@ -544,7 +544,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
 
         allPaths.Add(projectPath);
 
-        if (mac.ShouldAppendBuild && schemePath.FileExists())
+        if (macConfig.ShouldAppendBuild && schemePath.FileExists())
         {
             Backend.Current.AddWriteTextAction(schemePath, schemePath.ReadAllText(), "Update Xcode Scheme");
         }
@@ -555,7 +555,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramLibrary.PlayerB
             var scheme = MacStandalonePlayerXcodeProject.XcSchemeFrom(
                 xcSchemeTemplate,
                 FilesHelper.MakeValidFileName(PlayerBuildConfig.ProductName),
-                mac.XcodeDefaultRunConfig,
+                macConfig.XcodeDefaultRunConfig,
                 XcodeProjectPath.FileName);
 
             Backend.Current.AddWriteTextAction(schemePath, scheme.WriteToString(), "Update Xcode Scheme");
